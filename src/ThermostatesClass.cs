@@ -1252,9 +1252,10 @@ namespace Thermostates
                     {
                         return local_PID_Mode;
                     }
-                    // Changes only the cached mode; nothing is sent to the device here.
+                    // The mode is sent to the device and cached, like Sensor_Work_Mode.
                     set
                     {
+                        SetPIDMode(value);
                         local_PID_Mode = value;
                     }
                 }
@@ -1812,6 +1813,8 @@ namespace Thermostates
                     // when no valid reply comes back.
                     bool returnValue = GetTempInt(ref Temp);
                     if (returnValue == false) Port.Close();
+                    // A reconnected device samples again; Disconnect stopped its timer.
+                    else local_Timer.Start();
                     return returnValue;
                 }
                 catch
@@ -1823,6 +1826,8 @@ namespace Thermostates
             {
                 try
                 {
+                    // Sampling stops first, since a tick on the closed port would throw.
+                    local_Timer.Stop();
                     // Closing only an open port lets this succeed on a port that was already
                     // closed.
                     if (Port.IsOpen == true)
