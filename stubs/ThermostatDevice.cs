@@ -199,6 +199,8 @@ namespace Thermostates.Stubs
             {
                 double value;
                 if (!Number(payload, data, out value)) return Text("Err");
+                // Set points and pot limits outside the sensor's range of -55 to 125 °C are refused.
+                if (code <= 69 && (value < -55 || value > 125)) return Text("Err");
                 Values[Write_To_Read[code]] = data.Substring(1);
                 return Text(data.Substring(1));
             }
