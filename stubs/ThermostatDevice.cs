@@ -4,7 +4,7 @@
  * library finds it through SerialPort.GetPortNames() and talks to it unchanged. It answers each
  * request packet (0x02, payload, 0x03, XOR checksum) in the form the library's readers parse,
  * keeps every value written in memory for the matching read, and runs a plain thermal model:
- * both sensors rise while the heater relay is on (after a short dead time) and fall back toward
+ * both sensors rise while the heater relay is on (after a dead time of 10 s) and fall back toward
  * the ambient temperature while it is off.
  * Options: --name NAME, --ext-err FILE (the external sensor answers "Err" while FILE exists).
  */
@@ -54,7 +54,7 @@ namespace Thermostates.Stubs
 
         // Thermal model: °C per second of heating, return rate toward ambient per second, dead time.
         const double Ambient_Int = 21.0, Ambient_Ext = 20.0;
-        const double Heat_Rate_Int = 0.25, Heat_Rate_Ext = 0.2, Cooling = 0.1, Dead_Time = 3.0;
+        const double Heat_Rate_Int = 0.25, Heat_Rate_Ext = 0.2, Cooling = 0.03, Dead_Time = 10.0;
         const double Step = 0.1;
         double Temp_Int = Ambient_Int, Temp_Ext = Ambient_Ext;
         bool Relay = false;
