@@ -1544,13 +1544,15 @@ namespace Thermostates
                                 // Sizes the calibration pulse from the raw set point without
                                 // offset or halving, and writes that on-time to the device through
                                 // the property. PID_Calibration then uses it as its pulse length.
+                                // Before a first calibration the rate is 0, so the stored on-time
+                                // is kept.
                                 CurrentTemp = Temperature_External_Sensor;
                                 TempOffset = this.PID_Set_Point_Temperature - CurrentTemp;
                                 ThermalPowerPerSecond = PID_DeltaT_On_Seconds_Heating;
                                 // Example: set point 25, current 22 and a rate of 0.1 °C/s give a
                                 // 30 s calibration pulse.
                                 Time = TempOffset / ThermalPowerPerSecond;
-                                this.PID_Heater_On_Time_In_Seconds = Time;
+                                if (ThermalPowerPerSecond > 0) this.PID_Heater_On_Time_In_Seconds = Time;
 
                                 // The calibration waits allow twice the sum of inertia and rise
                                 // times; for example, 20 s and 60 s allow 160 s per wait.
@@ -1574,10 +1576,10 @@ namespace Thermostates
                             }
 
 
-                            // Calculate On Time
+                            // Calculate On Time; with no heating rate yet there is no pulse.
                             Time = TempOffset / ThermalPowerPerSecond;
 
-                            if (Time > 0)
+                            if (Time > 0 & ThermalPowerPerSecond > 0)
                             {
                                 // The pulse is sent, then half the inertia time is paused (Pause
                                 // takes milliseconds, so inertia×500 is half). The loop then waits
@@ -1641,8 +1643,8 @@ namespace Thermostates
 
             /// <summary>
             /// Walks backwards from StartPoint while readings equal the reading there. It returns
-            /// the index one below the first differing entry; for example, 20.0 at 7 and 20.5 at 8
-            /// to 10, starting from 10, return 6. It also stops once the index reaches 1 or less.
+            /// the first index of that run of equal readings; for example, 20.0 at 7 and 20.5 at 8
+            /// to 10, starting from 10, return 8. It looks no lower than index 2.
             /// </summary>
             int Find_First_Constant_Point(List<ThemperatureItem> PointList, int StartPoint, Sensor Sensor)
             {
@@ -1660,7 +1662,7 @@ namespace Thermostates
                         break;
                     }
                 } while (lastTemp == CurrentTemp);
-                return LastPoint;
+                return lastTemp == CurrentTemp ? LastPoint + 1 : LastPoint + 2;
             }
 
             /// <summary>
@@ -1729,8 +1731,9 @@ namespace Thermostates
 
                 // Save last Point
                 StartPoint = Log_Themperature.Count - 1;
+                DateTime StartPointTime = Log_Themperature[StartPoint].data;
                 // Inertia is the time to an Ascending trend minus the pulse length; for example,
-                // 25 s minus 10 s gives 15 s. The newest log index at that moment marks the start
+                // 25 s minus 10 s gives 15 s. The newest log entry at that moment marks the start
                 // of the rise.
                 PID_Current_State_Info = "Inertia= " + Environment.NewLine + this.PID_Heater_Inertia_Time_In_Seconds.ToString("00.00", System.Globalization.CultureInfo.CurrentCulture) + " s";
 
@@ -1744,6 +1747,9 @@ namespace Thermostates
 
                 // Save last Point
                 LastPoint = Log_Themperature.Count - 1;
+                // A full log drops its oldest entries while waiting, which moves the rise start
+                // down; it is found again by its time, or is the oldest entry left.
+                StartPoint = Log_Themperature.FindIndex(item => item.data >= StartPointTime);
 
 
 
@@ -2274,9 +2280,16 @@ namespace Thermostates
                 if (Command(Buffer, ref RxData) == true)
                 {
                     var ascii = Encoding.UTF8.GetString(RxData);
-                    // The reply text is parsed as a whole number; there is no catch here, unlike
-                    // ReadInteger.
-                    MaxLength = Convert.ToInt32(ascii);
+                    // The reply text is parsed as a whole number; like ReadInteger, unparsable
+                    // text returns false and leaves MaxLength as it was.
+                    try
+                    {
+                        MaxLength = Convert.ToInt32(ascii);
+                    }
+                    catch
+                    {
+                        return false;
+                    }
                    
                     return true;
 

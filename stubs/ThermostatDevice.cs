@@ -6,7 +6,8 @@
  * keeps every value written in memory for the matching read, and runs a plain thermal model:
  * both sensors rise while the heater relay is on (after a dead time of 10 s) and fall back toward
  * the ambient temperature while it is off.
- * Options: --name NAME, --ext-err FILE (the external sensor answers "Err" while FILE exists).
+ * Options: --name NAME, --ext-err FILE (the external sensor answers "Err" while FILE exists),
+ * --no-datalogger (a device without a datalogger answers "Err" to its length codes).
  */
 using System;
 using System.Collections.Generic;
@@ -20,6 +21,7 @@ namespace Thermostates.Stubs
     {
         string Name = "Thermostat";
         string Ext_Err_File = null;
+        bool Datalogger = true;
         string Work_Mode = "Automatic";
         string PID_Mode = "SetPoint";
         string Active_Sensor = "Internal";
@@ -70,6 +72,7 @@ namespace Thermostates.Stubs
                 if (args[i] == "--name") device.Name = args[i + 1];
                 if (args[i] == "--ext-err") device.Ext_Err_File = args[i + 1];
             }
+            if (Array.IndexOf(args, "--no-datalogger") >= 0) device.Datalogger = false;
             for (int i = 0; i < Dead_Time / Step; i++) device.Heater_Delay.Enqueue(false);
             device.Run(Console.OpenStandardInput(), Console.OpenStandardOutput());
         }
@@ -158,6 +161,7 @@ namespace Thermostates.Stubs
             Advance();
             int code = payload[0];
             string data = Encoding.UTF8.GetString(payload, 1, payload.Length - 1);
+            if (!Datalogger && (code == 81 || code == 105)) return Text("Err");
             switch (code)
             {
                 case 49: return Text(Temp_Int.ToString("F1", CultureInfo.InvariantCulture));

@@ -3,6 +3,7 @@
 # pseudo-terminals linked at /dev/ttyUSB0 and /dev/ttyUSB1, runs the command given to it under
 # xvfb-run -a with stubs/ptyshim.c preloaded, stops the devices and returns the command's exit code.
 # While the file named by THERMOSTAT_EXT_ERR exists, the devices' external sensors answer "Err".
+# Incubator has no datalogger.
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
 device=$here/bin/Debug/net48/ThermostatDevice.exe
@@ -11,7 +12,7 @@ rm -f "$THERMOSTAT_EXT_ERR"
 gcc -shared -fPIC -o "$here/bin/ptyshim.so" "$here/ptyshim.c" -ldl || exit 1
 pids=()
 for n in 0 1; do
-    name=$([ $n = 0 ] && echo Greenhouse || echo Incubator)
+    name=$([ $n = 0 ] && echo "Greenhouse" || echo "Incubator --no-datalogger")
     socat PTY,link=/dev/ttyUSB$n,raw,echo=0 \
         EXEC:"mono $device --name $name --ext-err $THERMOSTAT_EXT_ERR" &
     pids+=($!)

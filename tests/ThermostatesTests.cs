@@ -98,6 +98,8 @@ namespace Thermostates.Tests
             Assert.InRange(device.Pot_On_Value, device.Pot_On_Min_Value, device.Pot_On_Max_Value);
             Assert.InRange(device.Pot_Off_Value, device.Pot_Off_Min_Value, device.Pot_Off_Max_Value);
             Assert.False(double.IsInfinity(device.PC_On_Value) || double.IsInfinity(device.PC_Off_Value));
+            // Incubator has no datalogger and answers "Err" to the length query.
+            Assert.Equal(100000, Thermostates.ThermostatsList.Single(item => item.Thermostate_Name == "Incubator").DataLoger_Max_Length);
             device.Pause(2500);
             Assert.True(device.Log_Themperature.Count >= 2);
             Assert.True(device.Log_Relay.Count >= 2);
@@ -309,6 +311,27 @@ namespace Thermostates.Tests
             device.PID_DeltaT_On_Seconds_Heating = 0.5;
             device.PID_Heater_Inertia_Time_In_Seconds = 2;
             device.PID_Heater_Temperature_Asceding_Time_In_Seconds = 4;
+            // With no heating rate yet, the loop calibrates with the stored on-time and sends no
+            // endless pulse.
+            device.PID_DeltaT_On_Seconds_Heating = 0;
+            device.PID_Calibration_Temperature = 0;
+            device.PID_Heater_On_Time_In_Seconds = 1;
+            var off = new System.Windows.Forms.Timer { Interval = 2000 };
+            off.Tick += (sender, e) => device.PID_State_ON_OFF = 0;
+            off.Start();
+            device.PID_State_ON_OFF = 1;
+            try
+            {
+                device.PID_Main_PID_Heater();
+            }
+            finally
+            {
+                off.Stop();
+            }
+            Assert.Equal(1, device.PID_Heater_On_Time_In_Seconds);
+            Assert.Equal("---", device.PID_Current_State_Info);
+            device.PID_Calibration_Temperature = 100;
+            device.PID_DeltaT_On_Seconds_Heating = 0.5;
             device.PID_State_ON_OFF = 1;
             var stop = new System.Windows.Forms.Timer { Interval = 15000 };
             stop.Tick += (sender, e) => { stop.Stop(); device.PID_State_ON_OFF = 0; };
@@ -326,8 +349,11 @@ namespace Thermostates.Tests
         public void PID_Calibration_measures_one_pulse()
         {
             ThermostatClass device = Device();
+            // A full log loses its oldest entry on each tick while the calibration waits.
+            device.DataLoger_Max_Length = 10;
             device.PID_Heater_On_Time_In_Seconds = 10;
             device.PID_Calibration(Sensor.External, 40);
+            Device().DataLoger_Max_Length = 10000;
             Assert.Equal("Calibration Finish", device.PID_Current_State_Info);
             Assert.InRange(device.PID_DeltaT_On_Seconds_Heating, 0.01, 0.5);
             Assert.True(device.PID_Heater_Temperature_Asceding_Time_In_Seconds > 0);
