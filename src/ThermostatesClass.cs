@@ -1768,8 +1768,8 @@ namespace Thermostates
                 // Calaculate PID_DeltaT_On_Seconds_Heating
                 double deltaT = PID_Last_Temp - PID_Calibration_Temperature_Local;
                 // Example: a start of 20.0 °C, a peak of 21.2 °C and a 10 s pulse give 0.12 °C per
-                // second of on-time.
-                this.PID_DeltaT_On_Seconds_Heating = deltaT / Heater_On_Time_In_Seconds;
+                // second of on-time. A pulse of 0 s gives a rate of 0, which fails the checks.
+                this.PID_DeltaT_On_Seconds_Heating = Heater_On_Time_In_Seconds > 0 ? deltaT / Heater_On_Time_In_Seconds : 0;
                 // All four results must be positive, with zero inertia allowed, or the run counts
                 // as failed.
                 if (deltaT > 0 & this.PID_DeltaT_On_Seconds_Heating > 0 & this.PID_Heater_Temperature_Asceding_Time_In_Seconds > 0 & this.PID_Heater_Inertia_Time_In_Seconds >= 0 )

@@ -359,6 +359,12 @@ namespace Thermostates.Tests
             Assert.True(device.PID_Heater_Temperature_Asceding_Time_In_Seconds > 0);
             double rate = device.PID_DeltaT_On_Seconds_Heating;
             Assert.Equal(rate, Reread().PID_DeltaT_On_Seconds_Heating, 3);
+            // A pulse of 0 s gives no rate, so the run fails and the old values come back.
+            device = Device();
+            device.PID_Heater_On_Time_In_Seconds = 0;
+            device.PID_Calibration(Sensor.External, 2);
+            Assert.StartsWith("Calibration Error", device.PID_Current_State_Info);
+            Assert.Equal(rate, device.PID_DeltaT_On_Seconds_Heating, 3);
             Device().PID_State_ON_OFF = 0;
         }
 
