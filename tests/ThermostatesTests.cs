@@ -307,8 +307,6 @@ namespace Thermostates.Tests
             device.PID_Mode = PIDMode.SetPoint;
             device.PID_Set_Point_Temperature_Offset = 0;
             device.PID_Set_Point_Temperature = device.Temperature_External_Sensor + 1.5;
-            device.PID_Calibration_Temperature = 100;
-            device.PID_DeltaT_On_Seconds_Heating = 0.5;
             device.PID_Heater_Inertia_Time_In_Seconds = 2;
             device.PID_Heater_Temperature_Asceding_Time_In_Seconds = 4;
             // With no heating rate yet, the loop calibrates with the stored on-time and sends no
