@@ -540,7 +540,7 @@ namespace Thermostates
                         // Every successful get also records the raw value as the fallback.
                         // Example: a raw 21.40 with offset -0.5 returns 20.90.
                         Last_Local_Temperature_Internal_Sensor = local_Temperature_Internal_Sensor;
-                        return local_Temperature_Internal_Sensor +Convert.ToDouble( local_Sensor_Offset_INT);
+                        return local_Temperature_Internal_Sensor + local_Sensor_Offset_INT;
                     }
                 }
             }
@@ -563,7 +563,7 @@ namespace Thermostates
                         // Records the raw value for later fallback before adding the external
                         // offset.
                         Last_Local_Temperature_External_Sensor = local_Temperature_External_Sensor;
-                        return local_Temperature_External_Sensor + Convert.ToDouble(local_Sensor_Offset_EXT);
+                        return local_Temperature_External_Sensor + local_Sensor_Offset_EXT;
                     }
                 }
 
