@@ -2322,9 +2322,9 @@ namespace Thermostates
             {
                 return ReadTemp(84, ref Sensor_Offset_EXT);
             }
-            bool Set_Sensor_Offset_EXT(ref double Sensor_Offset_INT)
+            bool Set_Sensor_Offset_EXT(ref double Sensor_Offset_EXT)
             {
-                return WriteTemp(107, Sensor_Offset_INT);
+                return WriteTemp(107, Sensor_Offset_EXT);
             }
 
             bool Get_PID_Heater_On_Time_In_Seconds(ref double PID_Heater_On_Time_In_Seconds)
