@@ -1929,7 +1929,7 @@ namespace Thermostates
                 {
                     // The reply must carry the raw enum value, 0x04 for PIDHeater, not the digit
                     // that was sent.
-                    if (RxData[0] == (byte)((int)wm)) // automatic = 1
+                    if (RxData[0] == (byte)wm) // automatic = 1
                     {
                         return true;
                     }
@@ -1991,7 +1991,7 @@ namespace Thermostates
 
                 if (Command(Buffer, ref RxData) == true)
                 {
-                    if (RxData[0] == (byte)((int)tr)) // Internal
+                    if (RxData[0] == (byte)tr) // Internal
                     {
                         return true;
                     }
@@ -2198,7 +2198,7 @@ namespace Thermostates
                 if (Command(TxData, ref RxData) == true)
                 {
                     // The device confirms by replying with the command byte itself.
-                    if (((0x4D) != (RxData[0])))
+                    if (RxData[0] != 0x4D)
                             {
                                 return false;
                             }
@@ -2222,7 +2222,7 @@ namespace Thermostates
 
                 if (Command(Buffer, ref RxData) == true)
                 {
-                    if (RxData[0] == (byte)((int)pm))
+                    if (RxData[0] == (byte)pm)
                     {
                         return true;
                     }
@@ -2477,7 +2477,7 @@ namespace Thermostates
                 Buffer[0] = command;
                 // The length byte is '0' plus the length: 6 characters give 0x36, and lengths of
                 // 10 or more run past '9', for example 10 gives 0x3A.
-                Buffer[1] = (byte)((byte)(TempStr.Length)+0x30);
+                Buffer[1] = (byte)(TempStr.Length + 0x30);
                 // Coping ASCII Data
                 byte deciamlSepBytes = (byte)System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
                 // The culture separator is turned back into '.' so the device always receives a
@@ -2526,7 +2526,7 @@ namespace Thermostates
                 byte[] RxData = new byte[1];
 
                 Buffer[0] = command;
-                Buffer[1] = (byte)((byte)(TempStr.Length) + 0x30);
+                Buffer[1] = (byte)(TempStr.Length + 0x30);
                 // Coping ASCII Data
                 
                 for (int i = 0; i < TempStr.Length; i++)
@@ -2665,7 +2665,7 @@ namespace Thermostates
                         {
                             // The end byte counts only when at least one more byte has arrived
                             // after it, because that byte is the checksum.
-                            if (RxDataPacket[RxDataIndex] == (byte)0x03)
+                            if (RxDataPacket[RxDataIndex] == 0x03)
                             {
                                 if ((RxDataIndex + 1) < RecvBytes)
                                 {
