@@ -995,8 +995,6 @@ namespace Thermostates
                     return TrendEnum.Unknown;
                 // ------------------------------------------
 
-                //Set first point
-                double temp = Get_Temperature_From_List(currentPointNo, PointList, Sensor);
                 double offset = 0;
                 // averageTemp is cleared only after the early exits, so an Unknown result leaves
                 // the caller's previous average in place.
@@ -1526,7 +1524,7 @@ namespace Thermostates
                                 HeaterAscedingTimeInSeconds = this.PID_Heater_Temperature_Asceding_Time_In_Seconds;
 
                                 // Wait until temp is constans
-                                double WaitTime1 = Wait_For_Trend(
+                                Wait_For_Trend(
                                     this.Trend_Short_Length,
                                     this.PID_Histeresis,
                                     TrendEnum.Constans,
@@ -1534,7 +1532,7 @@ namespace Thermostates
                                     180);
 
                                 // Wait until temp falls
-                                double WaitTime2 = Wait_For_Trend(
+                                Wait_For_Trend(
                                     this.Trend_Short_Length,
                                     this.PID_Histeresis,
                                     TrendEnum.Descending,
@@ -1594,7 +1592,7 @@ namespace Thermostates
                                 Pause(HeaterInertiaTime*500);
 
                                 // Wait while temp is going up
-                                double WaitTime1 = Wait_For_Trend(
+                                Wait_For_Trend(
                                     this.Trend_Short_Length,
                                     this.PID_Histeresis,
                                     TrendEnum.Ascending,
@@ -1602,7 +1600,7 @@ namespace Thermostates
                                     HeaterInertiaTime);
 
                                 // Wait for temperature falls
-                                double WaitTime2 = Wait_For_Trend(
+                                Wait_For_Trend(
                                     this.Trend_Short_Length,
                                     this.PID_Histeresis,
                                     TrendEnum.Descending,
@@ -1649,14 +1647,12 @@ namespace Thermostates
             int Find_First_Constant_Point(List<ThemperatureItem> PointList, int StartPoint, Sensor Sensor)
             {
                 int LastPoint = StartPoint;
-                int iteration = 0;
                 double CurrentTemp = Get_Temperature_From_List(LastPoint, PointList, Sensor);
                 double lastTemp = CurrentTemp;
                 do
                 {
                     lastTemp = Get_Temperature_From_List(LastPoint, PointList, Sensor);
                     LastPoint--;
-                    iteration++;
                     if (LastPoint <= 1)
                     {
                         break;
@@ -1705,9 +1701,6 @@ namespace Thermostates
                 // The pulse length is copied once, so the on-time used for the rate below matches
                 // the pulse actually sent.
                 double Heater_On_Time_In_Seconds = this.PID_Heater_On_Time_In_Seconds;
-
-                DateTime timerStart = DateTime.Now, timerEnd = DateTime.Now;
-                timerStart = DateTime.Now;
 
                 // Save actual temperature
                 CurrentPointNo = Log_Themperature.Count - 1;
