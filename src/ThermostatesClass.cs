@@ -999,32 +999,32 @@ namespace Thermostates
                 // averageTemp is cleared only after the early exits, so an Unknown result leaves
                 // the caller's previous average in place.
                 averageTemp = 0;
-                double avarageOffset = 0;
+                double averageOffset = 0;
                 // Each offset is measured from the window's first sample, so the mean offset grows
                 // with a steady slope rather than with the absolute temperature.
                 for (int i = currentPointNo; i < currentPointNo + NumberOfPointsForAnalize; i++)
                 {
                     offset = Get_Temperature_From_List(i, PointList, Sensor) - Get_Temperature_From_List(currentPointNo, PointList, Sensor);
-                    avarageOffset += offset;
+                    averageOffset += offset;
                     averageTemp += Get_Temperature_From_List(i, PointList, Sensor);
                 }
                 // Example: samples 20.0, 20.1, 20.2, 20.3 and 20.4 give offsets 0 to 0.4 with a
                 // mean of 0.2. Against a hysteresis of 0.1 that is Ascending, and the mean
                 // temperature is 20.2.
-                avarageOffset /= NumberOfPointsForAnalize;
+                averageOffset /= NumberOfPointsForAnalize;
                 averageTemp /= NumberOfPointsForAnalize;
 
                 // A mean exactly equal to plus or minus the hysteresis counts as Constans;
                 // anything below the negative bound falls through to Descending.
-                if (avarageOffset > hysteresis)
+                if (averageOffset > hysteresis)
                 {
                     return TrendEnum.Ascending;
                 }
-                else if (avarageOffset >= -hysteresis & avarageOffset <= hysteresis)
+                else if (averageOffset >= -hysteresis & averageOffset <= hysteresis)
                 {
                     return TrendEnum.Constans;
                 }
-                else if (avarageOffset < hysteresis)
+                else if (averageOffset < hysteresis)
                 {
                     return TrendEnum.Descending;
                 }
@@ -2426,12 +2426,12 @@ namespace Thermostates
 
                 if (Command(Buffer, ref RxData) == true)
                 {
-                    byte deciamlSepBytes = (byte)System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
+                    byte decimalSeparatorByte = (byte)System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
                     for (int i = 0; i < RxData.Length; i++)
                     { 
                         if (RxData[i] == (byte)'.')
                         {
-                            RxData[i] = deciamlSepBytes;
+                            RxData[i] = decimalSeparatorByte;
                         }
                     }
 
@@ -2472,10 +2472,10 @@ namespace Thermostates
                 // 10 or more run past '9', for example 10 gives 0x3A.
                 Buffer[1] = (byte)(TempStr.Length + 0x30);
                 // Coping ASCII Data
-                byte deciamlSepBytes = (byte)System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
+                byte decimalSeparatorByte = (byte)System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
                 // The culture separator is turned back into '.' so the device always receives a
                 // point.
-                TempStr = ReplaceAtIndex(TempStr.IndexOf((char)deciamlSepBytes), '.', TempStr);
+                TempStr = ReplaceAtIndex(TempStr.IndexOf((char)decimalSeparatorByte), '.', TempStr);
                 for (int i = 0; i < TempStr.Length; i++)
                 {
                     Buffer[2 + i] = (byte)TempStr[i];
@@ -2555,12 +2555,12 @@ namespace Thermostates
                 {
                     // Same decimal-point swap as ReadTemp. A reply holding a fraction then fails
                     // Convert.ToInt32 and returns false.
-                    byte deciamlSepBytes = (byte)System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
+                    byte decimalSeparatorByte = (byte)System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
                     for (int i = 0; i < RxData.Length; i++)
                     {
                         if (RxData[i] == (byte)'.')
                         {
-                            RxData[i] = deciamlSepBytes;
+                            RxData[i] = decimalSeparatorByte;
                         }
                     }
 
