@@ -57,8 +57,6 @@ namespace Thermostates.Tests
             return device;
         }
 
-        // ----- one test a job -----
-
         [Fact]
         public void Search_finds_the_devices_again()
         {
@@ -365,8 +363,6 @@ namespace Thermostates.Tests
             Assert.Equal(rate, device.PID_DeltaT_On_Seconds_Heating, 3);
             Device().PID_State_ON_OFF = 0;
         }
-
-        // ----- the rules the jobs rest on -----
 
         [Fact]
         public void TrendAnalizer_classifies_the_window_before_the_two_newest_samples()
