@@ -2265,31 +2265,9 @@ namespace Thermostates
 
             bool Get_DataLoger_Max_Length(ref int MaxLength)
             {
-                byte[] Buffer = new byte[1];
-                byte[] RxData = new byte[1];
-
-                Buffer[0] = 0x51; // 81 , 'Q'
-
-                if (Command(Buffer, ref RxData) == true)
-                {
-                    var ascii = Encoding.UTF8.GetString(RxData);
-                    // The reply text is parsed as a whole number; like ReadInteger, unparsable
-                    // text returns false and leaves MaxLength as it was.
-                    try
-                    {
-                        MaxLength = Convert.ToInt32(ascii);
-                    }
-                    catch
-                    {
-                        return false;
-                    }
-                   
-                    return true;
-
-                }
-                else
-                    return false;
-
+                // Read as digits under command 81; unparsable text returns false and leaves
+                // MaxLength as it was.
+                return ReadInteger(81, ref MaxLength);
             }
 
             bool Set_DataLoger_Max_Length(ref int DataLoger_Max_Length)
