@@ -349,7 +349,7 @@ namespace Thermostates.Tests
             device.DataLoger_Max_Length = 10;
             device.PID_Heater_On_Time_In_Seconds = 10;
             device.PID_Calibration(Sensor.External, 40);
-            Device().DataLoger_Max_Length = 10000;
+            device.DataLoger_Max_Length = 10000;
             Assert.Equal("Calibration Finish", device.PID_Current_State_Info);
             Assert.InRange(device.PID_DeltaT_On_Seconds_Heating, 0.01, 0.5);
             Assert.True(device.PID_Heater_Temperature_Asceding_Time_In_Seconds > 0);
